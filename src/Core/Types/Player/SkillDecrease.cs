@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using UnityEngine;
+using HarmonyLib;
+
+namespace YouAreBeingLogged.Core.Types.Player;
+
+/// <summary>
+/// Logs displayed (floored) skill levels lost when all skills are lowered, as on death.
+/// </summary>
+public class SkillDecrease : Base
+{
+    public override void ApplyPatches(Harmony harmony)
+    {
+        harmony.PatchAll(
+            typeof(Skills_LowerAllSkills_Patch)
+        );
+    }
+
+    /// <summary>
+    /// Maps a player ID string to the last known integer level for each skill type. It is separate
+    /// from SkillIncrease's map, so the two trackers do not see each other's updates.
+    /// </summary>
+    private static readonly Dictionary<string, Dictionary<Skills.SkillType, int>> LastSkillLevels = new();
+
+    /*
+     * Prefix patch for Skills.LowerAllSkills.
+     * ZOwnerId;PlayerOriginalName;PlayerNewName;SteamId;SteamName;IPAddress;Endpoint;World;Position;SkillDecrease;CurrentUnixTimeStamp
+     * Harmony patch to call SkillDecrease.Skills_LowerAllSkills_Patch.Prefix() on Skills.LowerAllSkills()
+     */
+    [HarmonyPatch(typeof(Skills), "LowerAllSkills")]
+    private static class Skills_LowerAllSkills_Patch
+    {
+        /// <summary>
+        /// A Prefix is used so the levels are read before they are lowered. The new level is
+        /// predicted by multiplying by factor.
+        /// </summary>
+        private static void Prefix(Skills __instance, float factor)
+        {
+            // Check if this is the local player being modified
+            if (__instance == null || __instance.m_player == null || __instance.m_player != global::Player.m_localPlayer)
+                return;
+            
+            string playerHash = __instance.m_player.GetPlayerID().ToString();
+            
+            // Ensure a dictionary entry exists for this player
+            if (!LastSkillLevels.ContainsKey(playerHash))
+            {
+                // This happens on the first lowering for a player, so every skill is merely
+                // initialized and no loss can be reported that time.
+                LastSkillLevels[playerHash] = new Dictionary<Skills.SkillType, int>();
+            }
+
+            // Track which skills changed
+            bool hasSkillChanges = false;
+            System.Text.StringBuilder skillChanges = new System.Text.StringBuilder();
+
+            foreach (KeyValuePair<Skills.SkillType, Skills.Skill> skill in __instance.m_skillData)
+            {
+                // Skip invalid skills
+                if (skill.Key == Skills.SkillType.None || skill.Key == Skills.SkillType.All)
+                    continue;
+
+                float currentLevelFloat = skill.Value.m_level;
+                // The whole-number level shown to the player; fractional progress is ignored.
+                int currentLevel = Mathf.FloorToInt(currentLevelFloat);
+                
+                // Check if this skill was tracked before
+                if (LastSkillLevels[playerHash].TryGetValue(skill.Key, out int oldLevel))
+                {
+                    // Calculate what the level will become after decrease
+                    float newLevelFloat = currentLevelFloat * factor;
+                    // The predicted level multiplies the current level by factor. For example,
+                    // 37.6 × 0.95 = 35.72, which floors to 35, so a stored 37 is logged as "37 →
+                    // 35".
+                    int newLevel = Mathf.FloorToInt(newLevelFloat);
+                    
+                    // If level will decrease
+                    if (newLevel < oldLevel)
+                    {
+                        skillChanges.Append($"  {skill.Key}: {oldLevel} → {newLevel}\n");
+                        // The stored value is updated only when a drop is logged; otherwise it
+                        // keeps its old value.
+                        LastSkillLevels[playerHash][skill.Key] = newLevel;
+                        hasSkillChanges = true;
+                    }
+                }
+                else
+                {
+                    // First time tracking this skill, initialize it
+                    LastSkillLevels[playerHash][skill.Key] = currentLevel;
+                }
+            }
+            
+            // Log skill level decrease if any changes occurred
+            if (hasSkillChanges)
+            {
+                // All affected skills are combined into one entry, along with the death penalty
+                // factor.
+                SafeLogWithAction(
+                    Logger.LogType.SkillDecrease, 
+                    __instance.m_player,
+                    $"Skill levels lost (death penalty factor: {factor:F2}):\n{skillChanges}"
+                );
+            }
+        }
+    }
+}
