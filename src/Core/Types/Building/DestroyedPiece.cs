@@ -1,6 +1,7 @@
 using HarmonyLib;
 
 namespace YouAreBeingLogged.Core.Types.Building;
+using Player = global::Player;
 
 public class DestroyedPiece : Base
 {

@@ -2,6 +2,7 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace YouAreBeingLogged.Core.Types.Building;
+using Player = global::Player;
 
 public class PlacedPiece : Base
 {

@@ -2,6 +2,7 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace YouAreBeingLogged.Core.Types.Combat;
+using Player = global::Player;
 
 public class Death : Base
 {

@@ -2,6 +2,7 @@ using System;
 using HarmonyLib;
 
 namespace YouAreBeingLogged.Core.Types.Player;
+using System = global::System;
 
 /// <summary>
 /// Periodically writes a snapshot of the local player's equipped items and inventory contents to

@@ -3,6 +3,7 @@ using UnityEngine;
 using HarmonyLib;
 
 namespace YouAreBeingLogged.Core.Types.Player;
+using System = global::System;
 
 /// <summary>
 /// Logs displayed (floored) skill levels lost when all skills are lowered, as on death.

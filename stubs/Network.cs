@@ -1,0 +1,272 @@
+// Stand-in for the game's networking: ZNet (server or client), peers, ZRpc, ZRoutedRpc, ZPackage,
+// the socket and ZNetView. Received messages are handled on the frame loop (ZNet.Update).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+
+public interface ISocket
+{
+    bool IsConnected();
+    void Send(ZPackage pkg);
+    /// <summary>The next received package, or null.</summary>
+    ZPackage Recv();
+    string GetHostName();
+    string GetEndPointString();
+    void Close();
+}
+
+public class ZPackage
+{
+    private readonly MemoryStream m_stream;
+    private readonly BinaryWriter m_writer;
+    private readonly BinaryReader m_reader;
+
+    public ZPackage() : this(new MemoryStream()) { }
+    public ZPackage(byte[] data) : this(new MemoryStream(data)) { }
+
+    private ZPackage(MemoryStream stream)
+    {
+        m_stream = stream;
+        m_writer = new BinaryWriter(stream, Encoding.UTF8);
+        m_reader = new BinaryReader(stream, Encoding.UTF8);
+    }
+
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data);
+    public void Write(ZPackage pkg) => Write(pkg.GetArray());
+
+    public void Write(byte[] data)
+    {
+        m_writer.Write(data.Length);
+        m_writer.Write(data);
+    }
+
+    public int ReadInt() => m_reader.ReadInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public string ReadString() => m_reader.ReadString();
+    public ZPackage ReadPackage() => new(ReadByteArray());
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public byte[] GetArray() => m_stream.ToArray();
+    public void SetPos(int pos) => m_stream.Position = pos;
+
+    internal void WriteParameters(object[] parameters)
+    {
+        foreach (var p in parameters)
+        {
+            switch (p)
+            {
+                case int i: Write(i); break;
+                case long l: Write(l); break;
+                case float f: Write(f); break;
+                case bool b: Write(b); break;
+                case string s: Write(s); break;
+                case ZPackage z: Write(z); break;
+                default: throw new ArgumentException($"Unsupported RPC parameter type {p?.GetType()}");
+            }
+        }
+    }
+
+    internal object[] ReadParameters(IEnumerable<Type> types) => types.Select(t =>
+        t == typeof(int) ? ReadInt() : t == typeof(long) ? ReadLong() : t == typeof(float) ? ReadSingle() :
+        t == typeof(bool) ? ReadBool() : t == typeof(string) ? ReadString() : (object)ReadPackage()).ToArray();
+}
+
+public class ZRpc
+{
+    public ISocket m_socket;
+    private readonly Dictionary<string, (Delegate method, Type[] types)> m_functions = new();
+
+    public ZRpc(ISocket socket) => m_socket = socket;
+
+    public ISocket GetSocket() => m_socket;
+    public void Register(string name, Action<ZRpc> f) => m_functions[name] = (f, []);
+    public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = (f, [typeof(T)]);
+    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name] = (f, [typeof(T), typeof(U)]);
+
+    public void Invoke(string method, params object[] parameters)
+    {
+        if (!m_socket.IsConnected()) return;
+        var pkg = new ZPackage();
+        pkg.Write(method);
+        pkg.WriteParameters(parameters);
+        m_socket.Send(pkg);
+    }
+
+    /// <summary>Calls the handler registered under the package's method name.</summary>
+    public void HandlePackage(ZPackage pkg)
+    {
+        if (!m_functions.TryGetValue(pkg.ReadString(), out var function)) return;
+        function.method.DynamicInvoke([this, .. pkg.ReadParameters(function.types)]);
+    }
+}
+
+public class ZRoutedRpc
+{
+    public static ZRoutedRpc instance;
+    private readonly bool m_server;
+    private readonly Dictionary<string, (Delegate method, Type[] types)> m_functions = new();
+
+    public ZRoutedRpc(bool server)
+    {
+        m_server = server;
+        instance = this;
+    }
+
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (f, [typeof(T), typeof(U)]);
+
+    /// <summary>Reaches the server's handler, with this side's uid as the sender.</summary>
+    public void InvokeRoutedRPC(string methodName, params object[] parameters)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(methodName);
+        pkg.WriteParameters(parameters);
+        if (m_server) HandleRoutedRPC(ZNet.instance.GetUID(), new ZPackage(pkg.GetArray()));
+        else ZNet.instance.GetServerPeer()?.m_rpc.Invoke("RoutedRPC", pkg);
+    }
+
+    /// <summary>The server's side: the sender is the uid of the peer the package came from.</summary>
+    internal void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        var peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_rpc == rpc);
+        if (m_server && peer != null) HandleRoutedRPC(peer.m_uid, pkg);
+    }
+
+    private void HandleRoutedRPC(long sender, ZPackage pkg)
+    {
+        if (!m_functions.TryGetValue(pkg.ReadString(), out var function)) return;
+        function.method.DynamicInvoke([sender, .. pkg.ReadParameters(function.types)]);
+    }
+}
+
+public class ZNetPeer
+{
+    public ZRpc m_rpc;
+    public ISocket m_socket;
+    public string m_playerName = "";
+    public long m_uid;
+
+    public ZNetPeer(ISocket socket)
+    {
+        m_socket = socket;
+        m_rpc = new ZRpc(socket);
+    }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    /// <summary>Whether this machine owns the object (false for other players' copies).</summary>
+    public bool m_owner = true;
+    public bool IsValid() => true;
+    public bool IsOwner() => m_owner;
+}
+
+public class ZNet : MonoBehaviour
+{
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
+
+    public static ZNet instance;
+    private static ConnectionStatus m_connectionStatus;
+    public List<ZNetPeer> m_peers = new();
+    /// <summary>The SteamIDs of the server's admins.</summary>
+    public List<string> m_adminList = new();
+    private readonly List<ZNetPeer> m_connections = new();
+    private bool m_isServer;
+    private readonly long m_uid = System.Random.Shared.NextInt64(1, long.MaxValue);
+    private float m_ping;
+    private float m_nextPing;
+
+    private void Awake() => instance = this;
+
+    public bool IsServer() => m_isServer;
+    public long GetUID() => m_uid;
+    public static ConnectionStatus GetConnectionStatus() => m_connectionStatus;
+    public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
+
+    /// <summary>Only the ping is measured: the round trip to the server, in milliseconds.</summary>
+    public void GetNetStats(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = remoteQuality = outByteSec = inByteSec = 0f;
+        ping = (int)Math.Round(m_ping);
+    }
+
+    /// <summary>Both sides call this on a new connection, before the client sends its peer info.</summary>
+    public void OnNewConnection(ZNetPeer peer)
+    {
+        m_connections.Add(peer);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => ZRoutedRpc.instance.RPC_RoutedRPC(rpc, pkg));
+        if (m_isServer)
+        {
+            peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+            peer.m_rpc.Register<float>("Ping", (rpc, sentAt) => rpc.Invoke("Pong", sentAt));
+        }
+        else
+        {
+            peer.m_rpc.Register<int>("Error", RPC_Error);
+            peer.m_rpc.Register<float>("Pong", (_, sentAt) => m_ping = (Time.time - sentAt) * 1000f);
+        }
+    }
+
+    /// <summary>The server's side of the handshake: the client's uid and player name.</summary>
+    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        var peer = m_connections.FirstOrDefault(p => p.m_rpc == rpc);
+        if (peer == null) return;
+        peer.m_uid = pkg.ReadLong();
+        peer.m_playerName = pkg.ReadString();
+        m_peers.Add(peer);
+        System.Console.WriteLine($"Got handshake from client {peer.m_socket.GetHostName()} ({peer.m_playerName})");
+    }
+
+    private void RPC_Error(ZRpc rpc, int error)
+    {
+        m_connectionStatus = (ConnectionStatus)error;
+        var peer = m_connections.FirstOrDefault(p => p.m_rpc == rpc);
+        if (peer != null) Disconnect(peer);
+        FejdStartup.instance?.ShowConnectError();
+    }
+
+    public void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        m_connections.Remove(peer);
+        peer.m_socket.Close();
+        if (!m_isServer && m_connectionStatus == ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
+    }
+
+    private void Update()
+    {
+        foreach (var peer in m_connections.ToList())
+        {
+            while (m_connections.Contains(peer) && peer.m_socket.Recv() is { } pkg) peer.m_rpc.HandlePackage(pkg);
+            if (m_connections.Contains(peer) && !peer.m_socket.IsConnected()) Disconnect(peer);
+        }
+        if (!m_isServer && Time.time >= m_nextPing)
+        {
+            m_nextPing = Time.time + 1f;
+            GetServerPeer()?.m_rpc.Invoke("Ping", Time.time);
+        }
+    }
+
+    /// <summary>Stand-in only: becomes the server; the admins' SteamIDs come from adminlist.txt.</summary>
+    public void StartServer(int port, string dataDir)
+    {
+        m_isServer = true;
+        new ZRoutedRpc(true);
+        var adminList = Path.Combine(dataDir, "adminlist.txt");
+        if (File.Exists(adminList)) m_adminList = File.ReadAllLines(adminList).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//")).ToList();
+    }
+
+    public void Shutdown()
+    {
+        foreach (var peer in m_connections.ToList()) Disconnect(peer);
+    }
+}
