@@ -2,9 +2,11 @@
 //   host server <gameDir> [--port N]                         dedicated server, headless
 //   host client <gameDir> <playerName> <steamId> [--port N]  a player's game
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -22,6 +24,13 @@ public static class Host
             Setup(args[1], dedicated: true);
             StartServer(port);
             while (true) Frame();
+        }
+        if (args.Length >= 4 && args[0] == "client")
+        {
+            Setup(args[1], dedicated: false);
+            StartClientGame(args[2]);
+            Connect(args[3], port);
+            return RunClient();
         }
         System.Console.Error.WriteLine("usage: host server <gameDir> [--port N] | host client <gameDir> <playerName> <steamId> [--port N]");
         return 2;
@@ -60,6 +69,69 @@ public static class Host
         world.AddComponent<GameCamera>();
         world.AddComponent<Chat>();
         world.AddComponent<global::Console>();
+    }
+
+    /// <summary>
+    /// Joins the server on 127.0.0.1 as the user with this SteamID, opens the console and chat, and
+    /// asks for the player to be spawned.
+    /// </summary>
+    public static void Connect(string steamId, int port)
+    {
+        SteamUser.SteamID = new CSteamID(ulong.Parse(steamId));
+        var network = new GameObject("_Network");
+        network.AddComponent<ZNet>().Connect("127.0.0.1", port);
+        network.AddComponent<ZNetScene>();
+        Terminal.InitTerminal();
+        Game.instance.RequestRespawn(0f);
+    }
+
+    /// <summary>Leaves the server: ZNet shuts down and its objects go.</summary>
+    public static void Disconnect()
+    {
+        ZNet.instance.Shutdown();
+        UnityEngine.Object.Destroy(ZNet.instance.gameObject);
+    }
+
+    /// <summary>A line typed by the player: into the console after "console ", else into the chat.</summary>
+    public static void Type(string line)
+    {
+        if (line.StartsWith("console "))
+        {
+            global::Console.instance.TryRunCommand(line["console ".Length..]);
+            return;
+        }
+        Chat.instance.m_input.text = line;
+        Chat.instance.InputText();
+    }
+
+    /// <summary>
+    /// Types each line of standard input; at its end leaves the server and exits. A connect error
+    /// ends the client with the panel's text.
+    /// </summary>
+    private static int RunClient()
+    {
+        var lines = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            while (System.Console.ReadLine() is { } line) lines.Add(line);
+            lines.CompleteAdding();
+        }) { IsBackground = true }.Start();
+        while (true)
+        {
+            Frame();
+            if (FejdStartup.instance.m_connectionFailedPanel.activeSelf)
+            {
+                System.Console.WriteLine("Connection failed: " + FejdStartup.instance.m_connectionFailedError.text);
+                return 1;
+            }
+            if (Player.m_localPlayer == null) continue;
+            while (lines.TryTake(out var line)) Type(line);
+            if (lines.IsCompleted)
+            {
+                Disconnect();
+                return 0;
+            }
+        }
     }
 
     /// <summary>One frame of the game, then a short sleep.</summary>

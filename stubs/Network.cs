@@ -1,10 +1,16 @@
-// Stand-in for the game's networking: ZNet (server or client), peers, ZRpc, ZRoutedRpc, ZPackage,
-// the socket and ZNetView. Received messages are handled on the frame loop (ZNet.Update).
+// Stand-in for the game's networking, over loopback TCP only: ZNet (server or client), peers, ZRpc,
+// ZRoutedRpc, ZPackage, the socket and ZNetView. Received messages are handled on the frame loop
+// (ZNet.Update).
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using Steamworks;
 using UnityEngine;
 
 public interface ISocket
@@ -16,6 +22,81 @@ public interface ISocket
     string GetHostName();
     string GetEndPointString();
     void Close();
+}
+
+/// <summary>
+/// A loopback TCP connection; each package travels as its length and bytes. A reader thread queues
+/// what arrives until the other side ends the connection.
+/// </summary>
+public class ZSocket : ISocket
+{
+    private readonly TcpClient m_client;
+    private readonly string m_hostName;
+    private readonly string m_endPoint;
+    private readonly ConcurrentQueue<ZPackage> m_received = new();
+    private readonly Thread m_reader;
+    private volatile bool m_connected = true;
+
+    public ZSocket(TcpClient client, string hostName)
+    {
+        m_client = client;
+        m_hostName = hostName;
+        var remote = (IPEndPoint)client.Client.RemoteEndPoint!;
+        m_endPoint = $"{remote.Address}:{remote.Port}";
+        m_reader = new Thread(Read) { IsBackground = true };
+        m_reader.Start();
+    }
+
+    /// <summary>The server's side of a new connection: the client first announces its SteamID.</summary>
+    public static ZSocket Accept(TcpClient client) => new(client, new ZPackage(ReadFrame(client.GetStream())).ReadString());
+
+    private static byte[] ReadFrame(Stream stream)
+    {
+        var length = new byte[4];
+        stream.ReadExactly(length);
+        var data = new byte[BitConverter.ToInt32(length)];
+        stream.ReadExactly(data);
+        return data;
+    }
+
+    private void Read()
+    {
+        try
+        {
+            while (true) m_received.Enqueue(new ZPackage(ReadFrame(m_client.GetStream())));
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException) { }
+        m_connected = false;
+        m_client.Close();
+    }
+
+    public void Send(ZPackage pkg)
+    {
+        var data = pkg.GetArray();
+        try
+        {
+            lock (m_client) m_client.GetStream().Write([.. BitConverter.GetBytes(data.Length), .. data]);
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
+        {
+            m_connected = false;
+        }
+    }
+
+    public ZPackage Recv() => m_received.TryDequeue(out var pkg) ? pkg : null;
+    public bool IsConnected() => m_connected;
+    public string GetHostName() => m_hostName;
+    public string GetEndPointString() => m_endPoint;
+
+    /// <summary>Sends what is left, then ends the connection; the reader stops at the other side's end.</summary>
+    public void Close()
+    {
+        m_connected = false;
+        try { m_client.Client?.Shutdown(SocketShutdown.Send); }
+        catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
+    }
+
+    public void WaitClosed(TimeSpan timeout) => m_reader.Join(timeout);
 }
 
 public class ZPackage
@@ -182,6 +263,8 @@ public class ZNet : MonoBehaviour
     private readonly long m_uid = System.Random.Shared.NextInt64(1, long.MaxValue);
     private float m_ping;
     private float m_nextPing;
+    private TcpListener m_listener;
+    private readonly ConcurrentQueue<ZSocket> m_accepted = new();
 
     private void Awake() => instance = this;
 
@@ -244,10 +327,12 @@ public class ZNet : MonoBehaviour
 
     private void Update()
     {
+        while (m_accepted.TryDequeue(out var socket)) OnNewConnection(new ZNetPeer(socket));
         foreach (var peer in m_connections.ToList())
         {
+            var connected = peer.m_socket.IsConnected();
             while (m_connections.Contains(peer) && peer.m_socket.Recv() is { } pkg) peer.m_rpc.HandlePackage(pkg);
-            if (m_connections.Contains(peer) && !peer.m_socket.IsConnected()) Disconnect(peer);
+            if (m_connections.Contains(peer) && !connected) Disconnect(peer);
         }
         if (!m_isServer && Time.time >= m_nextPing)
         {
@@ -256,17 +341,63 @@ public class ZNet : MonoBehaviour
         }
     }
 
-    /// <summary>Stand-in only: becomes the server; the admins' SteamIDs come from adminlist.txt.</summary>
+    /// <summary>
+    /// Stand-in only: listens on 127.0.0.1:port as the server; the admins' SteamIDs come from
+    /// adminlist.txt in dataDir.
+    /// </summary>
     public void StartServer(int port, string dataDir)
     {
         m_isServer = true;
         new ZRoutedRpc(true);
         var adminList = Path.Combine(dataDir, "adminlist.txt");
         if (File.Exists(adminList)) m_adminList = File.ReadAllLines(adminList).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//")).ToList();
+        m_listener = new TcpListener(IPAddress.Loopback, port);
+        m_listener.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = m_listener.AcceptTcpClient();
+                    try { m_accepted.Enqueue(ZSocket.Accept(client)); }
+                    catch (IOException) { client.Close(); }
+                }
+            }
+            catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
+        }) { IsBackground = true }.Start();
+        System.Console.WriteLine($"Server listening on 127.0.0.1:{port}");
     }
 
+    /// <summary>
+    /// Stand-in only: connects to the server as a client, announcing the user's SteamID, then sends
+    /// the player's name and this side's uid.
+    /// </summary>
+    public void Connect(string host, int port)
+    {
+        new ZRoutedRpc(false);
+        var client = new TcpClient(AddressFamily.InterNetwork);
+        client.Connect(host, port);
+        var socket = new ZSocket(client, host);
+        var steamId = new ZPackage();
+        steamId.Write(SteamUser.GetSteamID().ToString());
+        socket.Send(steamId);
+        var peer = new ZNetPeer(socket);
+        m_peers.Add(peer);
+        m_connectionStatus = ConnectionStatus.Connected;
+        OnNewConnection(peer);
+        var info = new ZPackage();
+        info.Write(m_uid);
+        info.Write(Game.instance?.m_playerName ?? "");
+        peer.m_rpc.Invoke("PeerInfo", info);
+    }
+
+    /// <summary>Ends every connection after what was sent has gone, and stops listening.</summary>
     public void Shutdown()
     {
+        var sockets = m_connections.Select(p => p.m_socket).OfType<ZSocket>().ToList();
         foreach (var peer in m_connections.ToList()) Disconnect(peer);
+        m_listener?.Stop();
+        foreach (var socket in sockets) socket.WaitClosed(TimeSpan.FromSeconds(2));
     }
 }

@@ -175,11 +175,13 @@ namespace UnityEngine
     /// </summary>
     public static class PlayerLoop
     {
-        public static readonly int MainThreadId = Environment.CurrentManagedThreadId;
+        /// <summary>The thread that runs the frames.</summary>
+        public static int MainThreadId { get; private set; }
         internal static readonly ConcurrentQueue<Action> MainThreadWork = new();
 
         public static void RunFrame()
         {
+            MainThreadId = Environment.CurrentManagedThreadId;
             Time.NextFrame();
             Input.NextFrame();
             while (MainThreadWork.TryDequeue(out var work)) work();

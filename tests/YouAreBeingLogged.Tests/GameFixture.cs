@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,18 +22,52 @@ public class GameCollection : ICollectionFixture<GameFixture>;
 public sealed class GameFixture : IDisposable
 {
     public const string ConfigName = "WelriDor.YouAreBeingLogged.cfg";
+    public const string SteamId = "76561198000000001";
+    public const string AdminSteamId = "76561198000000009";
     public readonly string ServerDir = NewGameDir();
     public readonly string ClientDir = NewGameDir();
     public readonly int Port = FreePort();
     public readonly HostProcess Server;
+    /// <summary>The server's config file as its Awake wrote it, before any test edits it.</summary>
+    public readonly string InitialServerConfig;
     private static DateTime _lastEdit;
 
     public GameFixture()
     {
+        File.WriteAllText(Path.Combine(ServerDir, "adminlist.txt"), AdminSteamId + "\n");
         Server = new HostProcess("server", ServerDir, "--port", Port.ToString());
         Host.Setup(ClientDir, dedicated: false);
         Host.StartClientGame("Tester");
-        RunFrames(1.5);
+        Assert.True(RunUntil(() => Server.Output.Contains("Server listening"), 20));
+        InitialServerConfig = File.ReadAllText(ServerConfig);
+        Connect();
+        RunFrames(1.2);
+    }
+
+    /// <summary>The server's log file of a player (today's entries by default).</summary>
+    public string ServerLog(string steamId = SteamId, string file = null) =>
+        Path.Combine(ServerDir, "BepInEx", "config", "WelriDor", "YouAreBeingLogged", steamId, file ?? DateTime.Now.ToString("dd-MM-yyyy") + ".log");
+
+    public static string Read(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+
+    /// <summary>Runs frames until the text stands in the server's log file of this client.</summary>
+    public bool WaitForLog(string text, string path = null, double seconds = 5) => RunUntil(() => Read(path ?? ServerLog()).Contains(text), seconds);
+
+    public static int Count(string text, string pattern) => Regex.Matches(text, Regex.Escape(pattern)).Count;
+
+    /// <summary>The client joins the server and waits until its login is logged.</summary>
+    public void Connect()
+    {
+        var logins = Count(Read(ServerLog()), "Logged in to server");
+        Host.Connect(SteamId, Port);
+        Assert.True(RunUntil(() => Count(Read(ServerLog()), "Logged in to server") > logins));
+    }
+
+    /// <summary>The client leaves the server and joins it again, as a new session.</summary>
+    public void Reconnect()
+    {
+        Host.Disconnect();
+        Connect();
     }
 
     public string ServerConfig => Path.Combine(ServerDir, "BepInEx", "config", ConfigName);
@@ -43,6 +79,22 @@ public sealed class GameFixture : IDisposable
         var dir = Path.Combine(Path.GetTempPath(), "yabl-" + Guid.NewGuid().ToString("N")[..8]);
         var plugins = Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins")).FullName;
         if (withPlugin) File.Copy(Path.Combine(AppContext.BaseDirectory, "YouAreBeingLogged.dll"), Path.Combine(plugins, "YouAreBeingLogged.dll"));
+        return dir;
+    }
+
+    /// <summary>A game folder whose plugin is this build with its version string replaced.</summary>
+    public static string NewGameDirWithPluginVersion(string version)
+    {
+        var dir = NewGameDir();
+        var dll = Path.Combine(dir, "BepInEx", "plugins", "YouAreBeingLogged.dll");
+        var bytes = File.ReadAllBytes(dll);
+        foreach (var encoding in new[] { Encoding.UTF8, Encoding.Unicode })
+        {
+            var (from, to) = (encoding.GetBytes("1.0.9"), encoding.GetBytes(version));
+            for (var i = 0; i <= bytes.Length - from.Length; i++)
+                if (bytes.AsSpan(i, from.Length).SequenceEqual(from)) to.CopyTo(bytes, i);
+        }
+        File.WriteAllBytes(dll, bytes);
         return dir;
     }
 
@@ -88,6 +140,7 @@ public sealed class GameFixture : IDisposable
 
     public void Dispose()
     {
+        Host.Disconnect();
         Server.Dispose();
         foreach (var dir in new[] { ServerDir, ClientDir })
             try { Directory.Delete(dir, true); } catch (IOException) { }
@@ -111,9 +164,15 @@ public sealed class HostProcess : IDisposable
     }
 
     public string Output { get { lock (_output) return _output.ToString(); } }
-    public bool HasExited => _process.HasExited;
-    public void Type(string line) => _process.StandardInput.WriteLine(line);
     public void CloseInput() => _process.StandardInput.Close();
+
+    /// <summary>Waits for the process to end, running this process's frames meanwhile.</summary>
+    public bool WaitForExit(double seconds = 20)
+    {
+        if (!GameFixture.RunUntil(() => _process.HasExited, seconds)) return false;
+        _process.WaitForExit();
+        return true;
+    }
 
     public void Dispose()
     {

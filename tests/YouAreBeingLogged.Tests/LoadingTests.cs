@@ -12,8 +12,7 @@ public class LoadingTests(GameFixture game)
     public void DedicatedServerLoadsThePluginWritesItsConfigAndMakesItsLogFolder()
     {
         var logFolder = Path.Combine(game.ServerDir, "BepInEx", "config", "WelriDor", "YouAreBeingLogged");
-        Assert.True(GameFixture.RunUntil(() => File.Exists(game.ServerConfig) && File.ReadAllText(game.ServerConfig).Contains("[06 - File Management]")));
-        var config = File.ReadAllText(game.ServerConfig);
+        var config = game.InitialServerConfig;
         foreach (var line in new[]
                  {
                      "[01 - ServerSync]", "01 - Lock Configuration = true",
@@ -31,6 +30,7 @@ public class LoadingTests(GameFixture game)
     [Fact]
     public void AnEditOfTheConfigFileReachesBaseAndLoggerWithoutRestart()
     {
+        Host.Disconnect();
         GameFixture.EditConfig(game.ClientConfig, "01 - Player Info Template", "<[Player]> [Action]");
         GameFixture.EditConfig(game.ClientConfig, "01 - Ping Frequency", "9");
         Assert.True(GameFixture.RunUntil(() => Base.LogFormatTemplate == "<[Player]> [Action]" && Logger.PingFrequency == 9, 3));
@@ -38,5 +38,6 @@ public class LoadingTests(GameFixture game)
         GameFixture.EditConfig(game.ClientConfig, "01 - Player Info Template", "[Player] ([ID], [SteamID]) @ [Coords] [Action]");
         GameFixture.EditConfig(game.ClientConfig, "01 - Ping Frequency", "5");
         Assert.True(GameFixture.RunUntil(() => Logger.PingFrequency == 5, 3));
+        game.Connect();
     }
 }
