@@ -70,7 +70,7 @@ public abstract class Base
             .Replace("[SteamID]", steam_id)
             .Replace("[Coords]", coords)
             .Replace("[Ping]", ping)
-            .Replace("[Action]", action)
+            .Replace("[Action]", ActionOnNewLine ? NEW_LINE_PLACEHOLDER + action : action)
             .Replace(NEW_LINE_PLACEHOLDER, "\n");
     }
 

@@ -168,11 +168,11 @@ public class Logger
                         if (string.IsNullOrWhiteSpace(steam_id) || steam_id == "0") continue;
                         if (!_lastLog.TryGetValue(steam_id, out DateTime lastLog))
                         {
-                            WriteToFile(steam_id, GetFormattedTimestamp() + " No logs for 3 minutes", LogType.None);
+                            WriteToFile(steam_id, GetFormattedTimestamp() + " No logs for 3 minutes\n", All);
                             continue;
                         }
                         if ((DateTime.Now - lastLog).TotalMinutes > 3)
-                            WriteToFile(steam_id, GetFormattedTimestamp() + " No logs for 3 minutes", LogType.None);
+                            WriteToFile(steam_id, GetFormattedTimestamp() + " No logs for 3 minutes\n", All);
                     }
                     catch { }
                 }
@@ -206,7 +206,7 @@ public class Logger
                 try { localized = Localization.instance.Localize(data); } catch { }
             }
             string formatted = GetFormattedTimestamp() + " " + localized + "\n";
-            WriteToFile(steamID, formatted, (LogType)type);
+            WriteToFile(steamID, formatted, (LogType)type, playerName);
         }
         catch { }
     }
@@ -224,12 +224,12 @@ public class Logger
                 try { localized = Localization.instance.Localize(data); } catch { }
             }
             string formatted = GetFormattedTimestamp() + " " + localized + "\n";
-            WriteToFile(id, formatted, type);
+            WriteToFile(id, formatted, type, playerName);
         }
         catch { }
     }
 
-    private static void WriteToFile(string id, string data, LogType type)
+    private static void WriteToFile(string id, string data, LogType type, string playerName = "")
     {
         try
         {
@@ -249,7 +249,7 @@ public class Logger
                         Directory.CreateDirectory(userDir);
                     }
                     string filenameFormat = type == LogType.Plugins ? PluginLogFilenameFormat :  PlayerLogFilenameFormat;
-                    string filename = FormatFilename(filenameFormat, steamID: id);
+                    string filename = FormatFilename(filenameFormat, steamID: id, playerName: playerName);
                     string filepath = Path.Combine(userDir, filename);
                     if (!File.Exists(filepath))
                     {

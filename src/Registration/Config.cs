@@ -188,14 +188,9 @@ public static class Config
             Use24HourTime.Value
         );
         
-        // An empty template is ignored and Base keeps its current one. ActionOnNewLine has no such
-        // guard.
-        if (!string.IsNullOrEmpty(LogFormatTemplate.Value))
-        {
-            Base.LogFormatTemplate = LogFormatTemplate.Value;
-        }
-        
-        Base.ActionOnNewLine = ActionOnNewLine.Value;
+        // The rest is pushed as a live edit pushes it; on a client this also sets the frequencies,
+        // which Initialize keeps only on the server.
+        UpdateLoggerSettings();
     }
     
     // Update the logger settings when configs change

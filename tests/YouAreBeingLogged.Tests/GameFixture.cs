@@ -55,6 +55,13 @@ public sealed class GameFixture : IDisposable
 
     public static int Count(string text, string pattern) => Regex.Matches(text, Regex.Escape(pattern)).Count;
 
+    /// <summary>Edits the server's config file and runs frames until the synced value reaches this client.</summary>
+    public void SetServerSetting(string key, string value, Func<bool> synced)
+    {
+        EditConfig(ServerConfig, key, value);
+        Assert.True(RunUntil(synced), $"{key} = {value} did not reach the client");
+    }
+
     /// <summary>The client joins the server and waits until its login is logged.</summary>
     public void Connect()
     {
