@@ -155,9 +155,8 @@ public class Player : Humanoid
     public bool RemovePiece()
     {
         var piece = m_hovering?.GetComponent<Piece>();
-        if (piece == null) return false;
+        if (piece == null || !GameObject.Live.Contains(piece.gameObject)) return false;
         Destroy(piece.gameObject);
-        m_hovering = null;
         return true;
     }
 
@@ -167,7 +166,8 @@ public class Player : Humanoid
         var grave = new GameObject("Player_tombstone(Clone)").AddComponent<Container>();
         grave.m_name = "Grave";
         grave.transform.position = transform.position;
-        foreach (var item in m_inventory.m_inventory.ToList()) grave.m_inventory.MoveItemToThis(m_inventory, item);
+        grave.m_inventory.m_inventory.AddRange(m_inventory.m_inventory);
+        m_inventory.m_inventory.Clear();
         m_rightItem = m_leftItem = m_chestItem = m_legItem = m_helmetItem = m_shoulderItem = m_utilityItem = null;
     }
 }
@@ -278,11 +278,15 @@ public class Inventory
     /// <summary>Moves the amount to the grid place (x, y); the stand-in keeps no grid.</summary>
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
-        if (amount >= item.m_stack) return MoveItemToThis(fromInventory, item);
-        var part = item.Clone();
-        part.m_stack = amount;
-        fromInventory.RemoveItem(item, amount);
-        return AddItem(part);
+        var moved = item;
+        if (amount < item.m_stack)
+        {
+            moved = item.Clone();
+            moved.m_stack = amount;
+            item.m_stack -= amount;
+        }
+        else if (!fromInventory.m_inventory.Remove(item)) return false;
+        return AddItem(moved);
     }
 }
 

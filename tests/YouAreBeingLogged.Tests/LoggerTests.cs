@@ -60,10 +60,13 @@ public class LoggerTests(GameFixture game)
     }
 
     [Fact]
-    public void PluginListsGoToThePluginFileAndChatToTheOneChatFileBesideThePlayerFolders()
+    public void PluginListsGoToThePluginFileOncePerPlayerAndChatToTheOneChatFileBesideThePlayerFolders()
     {
         var plugins = game.ServerLog(file: $"Plugins-{Today}.log");
-        Assert.True(GameFixture.RunUntil(() => GameFixture.Read(plugins).Contains("Plugins:\nWelriDor.YouAreBeingLogged\n")));
+        Assert.True(GameFixture.RunUntil(() => GameFixture.Read(plugins).Contains("Plugins:\nWelriDor.YouAreBeingLogged\n\nCheats Enabled: False\n" +
+            "Console Enabled: False\nDebug Mode: False\nGod Mode: False\nGhost Mode: False\nFree Place: False\nCamera Free Fly: False\n")));
+        game.Reconnect();
+        Assert.Equal(1, GameFixture.Count(GameFixture.Read(plugins), "Plugins:"));
         Host.Type("hello to everyone");
         var chat = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(game.ServerLog()))!, "Chat.log");
         Assert.True(game.WaitForLog("Message in chat: [Normal] hello to everyone\n", chat));

@@ -22,7 +22,7 @@ public class DestroyedPiece : Base
       if (!__result) return;
       if (__instance != Player.m_localPlayer) return; // Instances are client side plugins
 
-      string desc = $"Destroyed piece: {CleanPrefabName(__instance.name)}";
+      string desc = $"Destroyed piece: {CleanPrefabName(__instance.m_hovering?.name)}";
       SafeLogWithAction(Logger.LogType.DestroyedPiece, Player.m_localPlayer, desc);
     }
   }
