@@ -4,6 +4,7 @@ using Xunit;
 using YouAreBeingLogged.Core;
 using Logger = YouAreBeingLogged.Core.Logger;
 using ItemType = ItemDrop.ItemData.ItemType;
+using static YouAreBeingLogged.Tests.GameFixture;
 
 namespace YouAreBeingLogged.Tests;
 
@@ -15,28 +16,16 @@ public class ClientEventTests(GameFixture game)
     private static Player Local => Player.m_localPlayer;
     private string Log => GameFixture.Read(game.ServerLog());
 
-    private static ItemDrop.ItemData Item(string prefab, ItemType type = ItemType.Material, int stack = 1) =>
-        new() { m_shared = { m_name = "$item_" + prefab.ToLowerInvariant(), m_itemType = type }, m_dropPrefab = new GameObject(prefab), m_stack = stack };
-
     private static Character Creature(string name) => new GameObject(name).AddComponent<Character>();
 
     private static string Fields(ItemDrop.ItemData item, string customData = "{}") =>
         $"{{\"CrafterName\":\"{item.m_crafterName}\", \"CrafterId\":\"{item.m_crafterID}\", \"Quality\":\"{item.m_quality}\", \"CustomData\":\"{customData}\"}}";
 
-    private void Expect(string text) => Assert.True(game.WaitForLog(text), "not in the server's log: " + text);
-
     /// <summary>Sends a pin and waits for it, so every entry sent before it has landed.</summary>
     private void Mark()
     {
         Host.Type($"/pin mark {++_marks}");
-        Expect($"Pinned: mark {_marks} @");
-    }
-
-    private static void Respawn()
-    {
-        var before = Local;
-        Game.instance.RequestRespawn(0f);
-        Assert.True(GameFixture.RunUntil(() => Local != before));
+        game.Expect($"Pinned: mark {_marks} @");
     }
 
     private static void Jump(double seconds) => EnvMan.instance.m_totalSeconds += seconds;
@@ -70,7 +59,7 @@ public class ClientEventTests(GameFixture game)
         Mark();
         Assert.DoesNotContain("@ 3,2,1\n", Log);
         Jump(Logger.CoordsFrequency);
-        Expect($"] Tester ({Local.GetPlayerID()}, {GameFixture.SteamId}) @ 3,2,1\n");
+        game.Expect($"] Tester ({Local.GetPlayerID()}, {GameFixture.SteamId}) @ 3,2,1\n");
 
         game.SetServerSetting("08 - Coordinate Format", "XYZ", () => Base.CoordinateFormatOption == Registration.CoordinateFormat.XYZ);
         game.SetServerSetting("07 - Show Axis Labels", "true", () => Base.ShowAxisLabels);
@@ -87,7 +76,7 @@ public class ClientEventTests(GameFixture game)
         Local.EquipItem(sword);
         Jump(Logger.InventoryFrequency);
         const string fields = "{\"Quality\":1, \"Durability\":100.0, \"Crafter\":\"\", \"CrafterId\":0, \"CustomData\":{}}";
-        Expect($"\n=== INVENTORY BEGIN ===\n\nEQUIPPED:\n  [Right Hand] SwordSnap x1 {fields}\n\nINVENTORY:\n  [Slot 1] SwordSnap x1 {fields}\n" +
+        game.Expect($"\n=== INVENTORY BEGIN ===\n\nEQUIPPED:\n  [Right Hand] SwordSnap x1 {fields}\n\nINVENTORY:\n  [Slot 1] SwordSnap x1 {fields}\n" +
                $"  [Slot 2] Resin x7 {fields}\n\nTotal: 1 equipped, 2 in inventory\n\n=== INVENTORY END ===\n");
     }
 
@@ -107,7 +96,7 @@ public class ClientEventTests(GameFixture game)
     {
         Local.m_skills.RaiseSkill(Skills.SkillType.Axes, 1f);
         Local.m_skills.RaiseSkill(Skills.SkillType.Axes, 1f);
-        Expect("Skill level up: Axes from level 0 to 1\n");
+        game.Expect("Skill level up: Axes from level 0 to 1\n");
     }
 
     [Fact]
@@ -119,7 +108,7 @@ public class ClientEventTests(GameFixture game)
         Mark();
         Assert.DoesNotContain("Skill levels lost", Log);
         Local.m_skills.LowerAllSkills(0.5f);
-        Expect("Skill levels lost (death penalty factor: 0.50):\n  Bows: 40 → 10\n");
+        game.Expect("Skill levels lost (death penalty factor: 0.50):\n  Bows: 40 → 10\n");
     }
 
     [Fact]
@@ -129,7 +118,7 @@ public class ClientEventTests(GameFixture game)
         (item.m_crafterName, item.m_crafterID, item.m_quality) = ("Smith", 7, 2);
         item.m_customData["rune"] = "fire";
         Local.EquipItem(item);
-        Expect("Equipped: SwordEquip x1 " + Fields(item, "{\"rune\":\"fire\"}"));
+        game.Expect("Equipped: SwordEquip x1 " + Fields(item, "{\"rune\":\"fire\"}"));
     }
 
     [Fact]
@@ -138,7 +127,7 @@ public class ClientEventTests(GameFixture game)
         var item = Item("HelmetUnequip", ItemType.Helmet);
         Local.EquipItem(item);
         Local.UnequipItem(item);
-        Expect("Unequipped: HelmetUnequip x1 " + Fields(item));
+        game.Expect("Unequipped: HelmetUnequip x1 " + Fields(item));
     }
 
     [Fact]
@@ -147,7 +136,7 @@ public class ClientEventTests(GameFixture game)
         var item = Item("Mushroom", ItemType.Consumable, 3);
         Local.m_inventory.AddItem(item);
         Local.ConsumeItem(Local.m_inventory, item);
-        Expect("Used item: Mushroom x3 {");
+        game.Expect("Used item: Mushroom x3 {");
     }
 
     [Fact]
@@ -156,7 +145,7 @@ public class ClientEventTests(GameFixture game)
         var item = Item("WoodDrop", stack: 10);
         Local.m_inventory.AddItem(item);
         Local.DropItem(Local.m_inventory, item, 4);
-        Expect("Dropped: WoodDrop x10 {");
+        game.Expect("Dropped: WoodDrop x10 {");
     }
 
     [Fact]
@@ -164,7 +153,7 @@ public class ClientEventTests(GameFixture game)
     {
         var drop = ItemDrop.Spawn(Item("StonePickup", stack: 5), Vector3.zero);
         Local.Pickup(drop.gameObject);
-        Expect("Wants to pickup: x5 StonePickup\n");
+        game.Expect("Wants to pickup: x5 StonePickup\n");
     }
 
     [Fact]
@@ -176,13 +165,13 @@ public class ClientEventTests(GameFixture game)
         gui.m_craftRecipe = new Recipe { m_item = recipeItem };
         (gui.m_multiCrafting, gui.m_multiCraftAmount) = (true, 3);
         gui.DoCrafting(Local);
-        Expect("Crafted: $item_axecraft x3 (Quality: 1)\n");
+        game.Expect("Crafted: $item_axecraft x3 (Quality: 1)\n");
 
         (gui.m_multiCrafting, gui.m_craftUpgradeItem) = (false, Item("AxeCraft", ItemType.OneHandedWeapon));
         gui.m_craftUpgradeItem.m_quality = 2;
         gui.DoCrafting(Local);
         gui.m_craftUpgradeItem = null;
-        Expect("Crafted: $item_axecraft x1 (Quality: 3)\n");
+        game.Expect("Crafted: $item_axecraft x1 (Quality: 3)\n");
     }
 
     [Fact]
@@ -193,10 +182,10 @@ public class ClientEventTests(GameFixture game)
         var ore = Item("CopperOre", stack: 4);
         Local.m_inventory.AddItem(ore);
         chest.GetInventory().MoveItemToThis(Local.m_inventory, ore);
-        Expect("Moved item: CopperOre x4 " + Fields(ore) + " from their inventory inside piece_chest_wood(Clone)\n");
+        game.Expect("Moved item: CopperOre x4 " + Fields(ore) + " from their inventory inside piece_chest_wood(Clone)\n");
         Local.m_inventory.MoveItemToThis(chest.GetInventory(), ore, 2, 0, 0);
         InventoryGui.instance.m_currentContainer = null;
-        Expect("Moved item: CopperOre x4 " + Fields(ore) + " from piece_chest_wood(Clone) into their inventory\n");
+        game.Expect("Moved item: CopperOre x4 " + Fields(ore) + " from piece_chest_wood(Clone) into their inventory\n");
     }
 
     [Fact]
@@ -206,14 +195,14 @@ public class ClientEventTests(GameFixture game)
         sword.m_quality = 2;
         Local.EquipItem(sword);
         Creature("Boar(Clone)").Damage(new HitData { m_damage = 12.5f, m_attacker = Local });
-        Expect("Dealt damage: 12.5 to Boar. Weapon SwordHit, lvl2\n");
+        game.Expect("Dealt damage: 12.5 to Boar. Weapon SwordHit, lvl2\n");
     }
 
     [Fact]
     public void DamageReceivedIsLoggedWithTheAttackersNameWithoutClone()
     {
         Local.RPC_Damage(0L, new HitData { m_damage = 5f, m_attacker = Creature("Troll(Clone)") });
-        Expect("Took damage (before resistances): 5 from Troll\n");
+        game.Expect("Took damage (before resistances): 5 from Troll\n");
     }
 
     [Fact]
@@ -221,7 +210,7 @@ public class ClientEventTests(GameFixture game)
     {
         Local.EquipItem(Item("AxeKill", ItemType.OneHandedWeapon));
         Creature("Greyling(Clone)").Damage(new HitData { m_damage = 500f, m_attacker = Local });
-        Expect("Killed: Greyling with Weapon: AxeKill, lvl1\n");
+        game.Expect("Killed: Greyling with Weapon: AxeKill, lvl1\n");
     }
 
     [Fact]
@@ -231,8 +220,8 @@ public class ClientEventTests(GameFixture game)
         var coins = Item("Coins", stack: 20);
         Local.m_inventory.AddItem(coins);
         Local.RPC_Damage(0L, new HitData { m_damage = 1000f });
-        Expect("\n=== GRAVE ITEMS ===\n\n1: Coins x20 " + Fields(coins) + "\n\n");
-        Expect("Killed by: environmental damage\n");
+        game.Expect("\n=== GRAVE ITEMS ===\n\n1: Coins x20 " + Fields(coins) + "\n\n");
+        game.Expect("Killed by: environmental damage\n");
         Assert.True(Log.LastIndexOf("=== GRAVE ITEMS") < Log.LastIndexOf("Killed by: environmental damage"));
         Respawn();
     }
@@ -246,7 +235,7 @@ public class ClientEventTests(GameFixture game)
         new GameObject("wood_door(Clone)").AddComponent<Door>().Interact(Local, false, false);
         new GameObject("portal_wood(Clone)").AddComponent<TeleportWorld>().Interact(Local, false, false);
         foreach (var line in new[] { "item stand: ItemStand", "crafting station: piece_workbench", "sign: sign", "door: wood_door", "portal: portal_wood" })
-            Expect($"Interacted with {line}\n");
+            game.Expect($"Interacted with {line}\n");
     }
 
     [Fact]
@@ -255,7 +244,7 @@ public class ClientEventTests(GameFixture game)
         var sword = Item("SwordBlackmetal", ItemType.OneHandedWeapon);
         sword.m_shared.m_name = "$item_blackmetal_sword";
         ItemDrop.ItemData.GetTooltip(sword, 1, false, 0f);
-        Expect("] Viewed tooltip for: $item_blackmetal_sword\n");
+        game.Expect("] Viewed tooltip for: $item_blackmetal_sword\n");
     }
 
     [Fact]
@@ -265,7 +254,7 @@ public class ClientEventTests(GameFixture game)
         var ward = new GameObject("guard_stone(Clone)").AddComponent<PrivateArea>();
         ward.m_creator = Local.GetPlayerID();
         ward.Interact(Local, false, false);
-        Expect("Interacted with ward: guard_stone\n");
+        game.Expect("Interacted with ward: guard_stone\n");
         Assert.DoesNotContain("guard_stone_refused", Log);
     }
 
@@ -274,10 +263,10 @@ public class ClientEventTests(GameFixture game)
     {
         var prefab = new GameObject("piece_stonewall").AddComponent<Piece>();
         Local.PlacePiece(prefab, new Vector3(4, 0, 4), Quaternion.identity, false);
-        Expect("Placed piece: piece_stonewall\n");
+        game.Expect("Placed piece: piece_stonewall\n");
         Local.m_hovering = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)[^1].gameObject;
         Assert.True(Local.RemovePiece());
-        Expect("Destroyed piece: piece_stonewall\n");
+        game.Expect("Destroyed piece: piece_stonewall\n");
     }
 
     [Fact]

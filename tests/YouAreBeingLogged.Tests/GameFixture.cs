@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,6 +53,19 @@ public sealed class GameFixture : IDisposable
 
     /// <summary>Runs frames until the text stands in the server's log file of this client.</summary>
     public bool WaitForLog(string text, string path = null, double seconds = 5) => RunUntil(() => Read(path ?? ServerLog()).Contains(text), seconds);
+
+    public void Expect(string text) => Assert.True(WaitForLog(text), "not in the server's log: " + text);
+
+    public static ItemDrop.ItemData Item(string prefab, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, int stack = 1) =>
+        new() { m_shared = { m_name = "$item_" + prefab.ToLowerInvariant(), m_itemType = type }, m_dropPrefab = new GameObject(prefab), m_stack = stack };
+
+    /// <summary>A new local player with an empty inventory, as after a death.</summary>
+    public static void Respawn()
+    {
+        var before = Player.m_localPlayer;
+        Game.instance.RequestRespawn(0f);
+        Assert.True(RunUntil(() => Player.m_localPlayer != before));
+    }
 
     public static int Count(string text, string pattern) => Regex.Matches(text, Regex.Escape(pattern)).Count;
 

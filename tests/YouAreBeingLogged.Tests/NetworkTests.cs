@@ -90,7 +90,7 @@ public class NetworkTests(GameFixture game)
             GameFixture.RunFrames(1.2);
             GameFixture.EditConfig(adminConfig, "02 - Coords Frequency", "44");
             Assert.True(GameFixture.RunUntil(() => Logger.CoordsFrequency == 44));
-            Assert.Contains("02 - Coords Frequency = 44", File.ReadAllText(game.ServerConfig));
+            Assert.True(GameFixture.RunUntil(() => File.ReadAllText(game.ServerConfig).Contains("02 - Coords Frequency = 44")));
             admin.CloseInput();
             Assert.True(admin.WaitForExit());
         }
