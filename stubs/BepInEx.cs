@@ -86,7 +86,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class UnityInput
@@ -116,7 +115,7 @@ namespace BepInEx.Bootstrap
                 {
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null || PluginInfos.ContainsKey(metadata.GUID)) continue;
-                    var info = new PluginInfo { Metadata = metadata, Location = file };
+                    var info = new PluginInfo { Metadata = metadata };
                     PluginInfos[metadata.GUID] = info;
                     System.Console.WriteLine($"[Info   :   BepInEx] Loading [{metadata.Name} {metadata.Version}]");
                     info.Instance = (BaseUnityPlugin)new GameObject(metadata.GUID).AddComponent(type);
@@ -139,7 +138,6 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data) => System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         public void LogInfo(object data) => Log("Info", data);
-        public void LogMessage(object data) => Log("Message", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
 

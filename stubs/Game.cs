@@ -174,7 +174,7 @@ public class Player : Humanoid
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Axes, Bows, Run, Jump, All }
+    public enum SkillType { None, Axes, Bows, Run, All }
 
     public class Skill
     {
@@ -310,7 +310,6 @@ public class Piece : MonoBehaviour
 
     public class Requirement
     {
-        public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -385,7 +384,6 @@ public class CraftingStation : MonoBehaviour
 
 public class Sign : MonoBehaviour
 {
-    public string m_text = "";
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
 }
 
@@ -403,7 +401,6 @@ public class Door : MonoBehaviour
 
 public class TeleportWorld : MonoBehaviour
 {
-    public string m_tag = "";
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
 }
 
@@ -475,17 +472,10 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false)
-        {
-            Command = command;
-            Description = description;
-            this.action = action;
-        }
+            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false) => this.action = action;
 
         public void RunAction(ConsoleEventArgs args) => action(args);
     }
@@ -505,7 +495,7 @@ public class Console : Terminal
 
 public class Talker
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Normal }
 }
 
 public class Chat : Terminal

@@ -136,7 +136,6 @@ public class ZPackage
     public ZPackage ReadPackage() => new(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     internal void WriteParameters(object[] parameters)
     {
@@ -168,9 +167,7 @@ public class ZRpc
     public ZRpc(ISocket socket) => m_socket = socket;
 
     public ISocket GetSocket() => m_socket;
-    public void Register(string name, Action<ZRpc> f) => m_functions[name] = (f, []);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = (f, [typeof(T)]);
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name] = (f, [typeof(T), typeof(U)]);
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -251,7 +248,7 @@ public class ZNetView : MonoBehaviour
 
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
+    public enum ConnectionStatus { None, Connected, ErrorVersion, ErrorDisconnected }
 
     public static ZNet instance;
     private static ConnectionStatus m_connectionStatus;

@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null, OpenGLCore, Vulkan }
+    public enum GraphicsDeviceType { Null, Vulkan }
 }
 
 namespace TMPro
@@ -24,9 +24,9 @@ namespace TMPro
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
-    public enum KeyCode { None, Return, Space, A, B, C, F1, LeftShift, LeftControl, LeftAlt }
+    public enum KeyCode { None, A, LeftControl }
 
     public class Object
     {
@@ -203,14 +203,12 @@ namespace UnityEngine
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static int frameCount { get; private set; }
 
         internal static void NextFrame()
         {
             var now = (float)Clock.Elapsed.TotalSeconds;
             deltaTime = now - time;
             time = now;
-            frameCount++;
         }
     }
 
@@ -245,9 +243,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
         public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
     }
 
     public static class Mathf
@@ -265,8 +261,6 @@ namespace UnityEngine
 
         public static float Distance(Vector3 a, Vector3 b) =>
             (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
-
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion

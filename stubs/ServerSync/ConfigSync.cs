@@ -266,20 +266,15 @@ internal class ConfigSync
     }
 }
 
+/// <summary>The base of CustomSyncedValue; the plugin creates none, so none is synced.</summary>
 [PublicAPI]
 internal abstract class CustomSyncedValueBase
 {
     public object? LocalBaseValue;
-    public readonly string Identifier;
-    public readonly Type Type;
-    public readonly int Priority;
     protected bool localIsOwner = true;
     public object? BoxedValue { get; set; }
 
     protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
     {
-        Identifier = identifier;
-        Type = type;
-        Priority = priority;
     }
 }
