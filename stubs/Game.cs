@@ -118,7 +118,7 @@ public class Player : Humanoid
         s_players.Add(this);
     }
 
-    public static List<Player> GetAllPlayers() => s_players.Where(p => GameObject.Live.Contains(p.gameObject)).ToList();
+    public static List<Player> GetAllPlayers() => s_players.Where(p => !p.gameObject.destroyed).ToList();
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;
     public long GetPlayerID() => m_playerID;
@@ -155,7 +155,7 @@ public class Player : Humanoid
     public bool RemovePiece()
     {
         var piece = m_hovering?.GetComponent<Piece>();
-        if (piece == null || !GameObject.Live.Contains(piece.gameObject)) return false;
+        if (piece == null || piece.gameObject.destroyed) return false;
         Destroy(piece.gameObject);
         return true;
     }
