@@ -75,9 +75,8 @@ public class ClientEventTests(GameFixture game)
         Local.m_inventory.AddItem(Item("Resin", stack: 7));
         Local.EquipItem(sword);
         Jump(Logger.InventoryFrequency);
-        const string fields = "{\"Quality\":1, \"Durability\":100.0, \"Crafter\":\"\", \"CrafterId\":0, \"CustomData\":{}}";
-        game.Expect($"\n=== INVENTORY BEGIN ===\n\nEQUIPPED:\n  [Right Hand] SwordSnap x1 {fields}\n\nINVENTORY:\n  [Slot 1] SwordSnap x1 {fields}\n" +
-               $"  [Slot 2] Resin x7 {fields}\n\nTotal: 1 equipped, 2 in inventory\n\n=== INVENTORY END ===\n");
+        game.Expect($"\n=== INVENTORY BEGIN ===\n\nEQUIPPED:\n  [Right Hand] SwordSnap x1 {NewItemFields}\n\nINVENTORY:\n  [Slot 1] SwordSnap x1 {NewItemFields}\n" +
+               $"  [Slot 2] Resin x7 {NewItemFields}\n\nTotal: 1 equipped, 2 in inventory\n\n=== INVENTORY END ===\n");
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public class CommandTests(GameFixture game)
         Host.Type("/chest me 200");
         game.Expect("CHEST #3: Far Chest\n  Distance: 30.0m\n");
         Assert.Contains("(within 50m)", Log);
-        Assert.DoesNotContain("/chest", GameFixture.Read(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(game.ServerLog()))!, "Chat.log")));
+        Assert.DoesNotContain("/chest", GameFixture.Read(game.ServerChatLog));
 
         Host.Type("/chest Nobody");
         Assert.Equal("Player 'Nobody' not found", LastMessage);
@@ -63,9 +63,8 @@ public class CommandTests(GameFixture game)
         Local.EquipItem(shield);
         Host.Type("console inventory Tester");
         Host.Type("/inventory");
-        const string fields = "{\"Quality\":1, \"Durability\":100.0, \"Crafter\":\"\", \"CrafterId\":0, \"CustomData\":{}}";
-        var entry = $"\n=== INVENTORY (via command) ===\n\nEQUIPPED ITEMS:\n  [Left Hand] ShieldCommand x1 {fields}\n\nINVENTORY ITEMS:\n" +
-                    $"  [Slot 1] ShieldCommand x1 {fields}\n\nTotal: 1 equipped, 1 in inventory\n";
+        var entry = $"\n=== INVENTORY (via command) ===\n\nEQUIPPED ITEMS:\n  [Left Hand] ShieldCommand x1 {NewItemFields}\n\nINVENTORY ITEMS:\n" +
+                    $"  [Slot 1] ShieldCommand x1 {NewItemFields}\n\nTotal: 1 equipped, 1 in inventory\n";
         Assert.True(GameFixture.RunUntil(() => GameFixture.Count(Log, entry) == 2));
     }
 
@@ -93,7 +92,7 @@ public class CommandTests(GameFixture game)
         Host.Type("/pin last");
         game.Expect("Pinned: last @");
         Assert.Equal(pins + 1, GameFixture.Count(Log, "Pinned: "));
-        var chat = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(game.ServerLog()))!, "Chat.log");
+        var chat = game.ServerChatLog;
         Host.Type("/hello there");
         Assert.True(game.WaitForLog("Message in chat: [Normal] /hello there\n", chat));
     }

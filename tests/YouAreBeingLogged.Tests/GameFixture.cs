@@ -49,6 +49,12 @@ public sealed class GameFixture : IDisposable
     public string ServerLog(string steamId = SteamId, string file = null) =>
         Path.Combine(ServerDir, "BepInEx", "config", "WelriDor", "YouAreBeingLogged", steamId, file ?? DateTime.Now.ToString("dd-MM-yyyy") + ".log");
 
+    /// <summary>The server's one chat log file, beside the player folders.</summary>
+    public string ServerChatLog => Path.Combine(ServerDir, "BepInEx", "config", "WelriDor", "YouAreBeingLogged", "Chat.log");
+
+    /// <summary>The fields the inventory snapshot and the inventory command write for an item made by Item().</summary>
+    public const string NewItemFields = "{\"Quality\":1, \"Durability\":100.0, \"Crafter\":\"\", \"CrafterId\":0, \"CustomData\":{}}";
+
     public static string Read(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
 
     /// <summary>Runs frames until the text stands in the server's log file of this client.</summary>

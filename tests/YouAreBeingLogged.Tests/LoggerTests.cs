@@ -68,7 +68,7 @@ public class LoggerTests(GameFixture game)
         game.Reconnect();
         Assert.Equal(1, GameFixture.Count(GameFixture.Read(plugins), "Plugins:"));
         Host.Type("hello to everyone");
-        var chat = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(game.ServerLog()))!, "Chat.log");
+        var chat = game.ServerChatLog;
         Assert.True(game.WaitForLog("Message in chat: [Normal] hello to everyone\n", chat));
         Assert.DoesNotContain("hello to everyone", GameFixture.Read(game.ServerLog()));
         Assert.DoesNotContain("Plugins:", GameFixture.Read(game.ServerLog()));
