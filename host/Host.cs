@@ -72,8 +72,8 @@ public static class Host
     }
 
     /// <summary>
-    /// Joins the server on 127.0.0.1 as the user with this SteamID, opens the console and chat, and
-    /// asks for the player to be spawned.
+    /// Joins the server on 127.0.0.1 as the user with this SteamID and opens the console and chat;
+    /// the player spawns once the server accepts the connection.
     /// </summary>
     public static void Connect(string steamId, int port)
     {
@@ -82,7 +82,6 @@ public static class Host
         network.AddComponent<ZNet>().Connect("127.0.0.1", port);
         network.AddComponent<ZNetScene>();
         Terminal.InitTerminal();
-        Game.instance.RequestRespawn(0f);
     }
 
     /// <summary>Leaves the server: ZNet shuts down and its objects go.</summary>

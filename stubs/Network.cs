@@ -283,9 +283,9 @@ public class ZNet : MonoBehaviour
     {
         m_connections.Add(peer);
         peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => ZRoutedRpc.instance.RPC_RoutedRPC(rpc, pkg));
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         if (m_isServer)
         {
-            peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
             peer.m_rpc.Register<float>("Ping", (rpc, sentAt) => rpc.Invoke("Pong", sentAt));
         }
         else
@@ -295,15 +295,24 @@ public class ZNet : MonoBehaviour
         }
     }
 
-    /// <summary>The server's side of the handshake: the client's uid and player name.</summary>
+    /// <summary>
+    /// The handshake. The server takes the client's uid and player name and answers; the client,
+    /// once the server has answered, asks for its player to be spawned.
+    /// </summary>
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
+        if (!m_isServer)
+        {
+            Game.instance?.RequestRespawn(0f);
+            return;
+        }
         var peer = m_connections.FirstOrDefault(p => p.m_rpc == rpc);
         if (peer == null) return;
         peer.m_uid = pkg.ReadLong();
         peer.m_playerName = pkg.ReadString();
         m_peers.Add(peer);
         System.Console.WriteLine($"Got handshake from client {peer.m_socket.GetHostName()} ({peer.m_playerName})");
+        rpc.Invoke("PeerInfo", new ZPackage());
     }
 
     private void RPC_Error(ZRpc rpc, int error)

@@ -45,6 +45,7 @@ public class NetworkTests(GameFixture game)
         Assert.Contains("YouAreBeingLogged Installed: 1.0.8\n Needed: 1.0.9", client.Output);
         Assert.Contains("YouAreBeingLogged 1.0.8 is installed, but the other side requires 1.0.9 or newer", client.Output);
         Assert.Contains("Peer (76561198000000002) has incompatible version 1.0.8, disconnecting", game.Server.Output);
+        Assert.False(Directory.Exists(Path.GetDirectoryName(game.ServerLog("76561198000000002"))));
     }
 
     [Fact]
