@@ -52,6 +52,8 @@ public class ClientEventTests(GameFixture game)
         game.SetServerSetting("08 - Coordinate Format", "ZYX", () => Base.CoordinateFormatOption == Registration.CoordinateFormat.ZYX);
         Jump(Logger.CoordsFrequency);
         GameFixture.RunFrames(0.1);
+        var other = new GameObject("Player").AddComponent<Player>();
+        (other.m_playerName, other.m_nview.m_owner) = ("Other", false);
         game.Reconnect();
         Local.transform.position = new Vector3(1, 2, 3);
         Jump(Logger.CoordsFrequency);
@@ -60,6 +62,8 @@ public class ClientEventTests(GameFixture game)
         Assert.DoesNotContain("@ 3,2,1\n", Log);
         Jump(Logger.CoordsFrequency);
         game.Expect($"] Tester ({Local.GetPlayerID()}, {GameFixture.SteamId}) @ 3,2,1\n");
+        Object.Destroy(other.gameObject);
+        Assert.DoesNotContain("Other (", Log);
 
         game.SetServerSetting("08 - Coordinate Format", "XYZ", () => Base.CoordinateFormatOption == Registration.CoordinateFormat.XYZ);
         game.SetServerSetting("07 - Show Axis Labels", "true", () => Base.ShowAxisLabels);

@@ -17,7 +17,7 @@ public class SkillIncrease : Base
     }
 
     /// <summary>
-    /// Maps a player ID string to the last logged integer level for each skill. The first sighting
+    /// Maps a player ID string to the last logged, or lowered, integer level for each skill. The first sighting
     /// of a skill only records it.
     /// </summary>
     private static readonly Dictionary<string, Dictionary<Skills.SkillType, int>> LastSkillLevels = new();
@@ -67,7 +67,8 @@ public class SkillIncrease : Base
             {
                 int previousLevelInt = LastSkillLevels[playerHash][skillType];
                 
-                // Only log and update if the new displayed level is higher
+                // Log and raise the baseline if the new displayed level is higher; a lower level, as
+                // after a death, lowers it, so the levels regained are logged again.
                 if (newLevelInt > previousLevelInt)
                 {
                     // The baseline is raised before logging, so a level is reported once.
@@ -78,6 +79,10 @@ public class SkillIncrease : Base
                         __instance.m_player,
                         $"Skill level up: {skillType} from level {previousLevelInt} to {newLevelInt}"
                     );
+                }
+                else if (newLevelInt < previousLevelInt)
+                {
+                    LastSkillLevels[playerHash][skillType] = newLevelInt;
                 }
             }
         }
