@@ -111,7 +111,10 @@ public class ClientEventTests(GameFixture game)
         Mark();
         Assert.DoesNotContain("Skill levels lost", Log);
         Local.m_skills.LowerAllSkills(0.5f);
-        game.Expect("Skill levels lost (death penalty factor: 0.50):\n  Bows: 40 → 10\n");
+        game.Expect("Skill levels lost (death penalty factor: 0.50):\n  Bows: 20 → 10\n");
+        Local.m_skills.GetSkill(Skills.SkillType.Bows).m_level = 30.5f;
+        Local.m_skills.LowerAllSkills(0.5f);
+        game.Expect("Skill levels lost (death penalty factor: 0.50):\n  Bows: 30 → 15\n");
     }
 
     [Fact]

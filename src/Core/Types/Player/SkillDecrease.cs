@@ -66,19 +66,19 @@ public class SkillDecrease : Base
                 int currentLevel = Mathf.FloorToInt(currentLevelFloat);
                 
                 // Check if this skill was tracked before
-                if (LastSkillLevels[playerHash].TryGetValue(skill.Key, out int oldLevel))
+                if (LastSkillLevels[playerHash].TryGetValue(skill.Key, out _))
                 {
                     // Calculate what the level will become after decrease
                     float newLevelFloat = currentLevelFloat * factor;
                     // The predicted level multiplies the current level by factor. For example,
-                    // 37.6 × 0.95 = 35.72, which floors to 35, so a stored 37 is logged as "37 →
-                    // 35".
+                    // 37.6 × 0.95 = 35.72, which floors to 35, so the shown 37 is logged as "37 →
+                    // 35". Levels regained since the last lowering count, as the current level is read.
                     int newLevel = Mathf.FloorToInt(newLevelFloat);
                     
                     // If level will decrease
-                    if (newLevel < oldLevel)
+                    if (newLevel < currentLevel)
                     {
-                        skillChanges.Append($"  {skill.Key}: {oldLevel} → {newLevel}\n");
+                        skillChanges.Append($"  {skill.Key}: {currentLevel} → {newLevel}\n");
                         // The stored value is updated only when a drop is logged; otherwise it
                         // keeps its old value.
                         LastSkillLevels[playerHash][skill.Key] = newLevel;
