@@ -19,7 +19,7 @@ public class Coords : Base
     {
         private static void Postfix(global::Player __instance)
         {
-            if (Logger.IsServer || __instance == null || global::Player.m_localPlayer == null || __instance != global::Player.m_localPlayer || EnvMan.instance == null) return;
+            if (Logger.IsServer || __instance == null || __instance != global::Player.m_localPlayer || EnvMan.instance == null) return;
             double now = EnvMan.instance.m_totalSeconds;
             if (Math.Abs(now - LastCoords) < Logger.CoordsFrequency) return;
             LastCoords = now;

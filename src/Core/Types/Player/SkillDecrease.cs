@@ -18,8 +18,8 @@ public class SkillDecrease : Base
     }
 
     /// <summary>
-    /// Maps a player ID string to the last known integer level for each skill type. It is separate
-    /// from SkillIncrease's map, so the two trackers do not see each other's updates.
+    /// Maps a player ID string to the skill types seen at a lowering, with the integer level each had
+    /// then; a loss is logged from the current level. It is separate from SkillIncrease's map.
     /// </summary>
     private static readonly Dictionary<string, Dictionary<Skills.SkillType, int>> LastSkillLevels = new();
 
@@ -79,9 +79,6 @@ public class SkillDecrease : Base
                     if (newLevel < currentLevel)
                     {
                         skillChanges.Append($"  {skill.Key}: {currentLevel} → {newLevel}\n");
-                        // The stored value is updated only when a drop is logged; otherwise it
-                        // keeps its old value.
-                        LastSkillLevels[playerHash][skill.Key] = newLevel;
                         hasSkillChanges = true;
                     }
                 }

@@ -17,8 +17,8 @@ public class SkillIncrease : Base
     }
 
     /// <summary>
-    /// Maps a player ID string to the last logged, or lowered, integer level for each skill. The first sighting
-    /// of a skill only records it.
+    /// Maps a player ID string to the last logged, or lowered, integer level for each skill. The
+    /// first sighting of a skill only records it.
     /// </summary>
     private static readonly Dictionary<string, Dictionary<Skills.SkillType, int>> LastSkillLevels = new();
 
