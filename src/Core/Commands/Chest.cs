@@ -32,7 +32,7 @@ public class Chest : Base
             var allPlayers = Player.GetAllPlayers();
             // Names match case-insensitively and the first match wins. No match gives null, which
             // leads to the not-found message.
-            targetPlayer = System.Linq.Enumerable.FirstOrDefault(allPlayers, p => p.GetPlayerName().Equals(playerName, System.StringComparison.OrdinalIgnoreCase));
+            targetPlayer = allPlayers.FirstOrDefault(p => p.GetPlayerName().Equals(playerName, System.StringComparison.OrdinalIgnoreCase));
         }
 
         if (targetPlayer == null)

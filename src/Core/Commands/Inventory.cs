@@ -30,7 +30,7 @@ public class Inventory : Base
         else
         {
             var allPlayers = Player.GetAllPlayers();
-            targetPlayer = System.Linq.Enumerable.FirstOrDefault(allPlayers, p => p.GetPlayerName().Equals(playerName, System.StringComparison.OrdinalIgnoreCase));
+            targetPlayer = allPlayers.FirstOrDefault(p => p.GetPlayerName().Equals(playerName, System.StringComparison.OrdinalIgnoreCase));
         }
 
         if (targetPlayer == null)
