@@ -34,14 +34,14 @@ public class DamageDealt : Base
             
             // Players are named by their display name; creatures and objects by their cleaned
             // prefab name.
-            var instance = __instance.IsPlayer() ? ((global::Player)__instance).GetPlayerName() : CleanPrefabName(__instance.name);
+            var targetName = __instance.IsPlayer() ? ((global::Player)__instance).GetPlayerName() : CleanPrefabName(__instance.name);
             
             // The weapon is the one held when the hit is processed, which may differ from the one
             // that started the attack.
             var weaponName = global::Player.m_localPlayer.GetCurrentWeapon()?.m_dropPrefab?.name ?? "unknown";
             // Quality 0 marks an unknown or absent weapon.
             var weaponLevel = global::Player.m_localPlayer.GetCurrentWeapon()?.m_quality ?? 0;
-            SafeLogWithAction(Logger.LogType.DamageDealt, global::Player.m_localPlayer, $"Dealt damage: {hit.GetTotalDamage()} to {instance}. Weapon {weaponName}, lvl{weaponLevel}");
+            SafeLogWithAction(Logger.LogType.DamageDealt, global::Player.m_localPlayer, $"Dealt damage: {hit.GetTotalDamage()} to {targetName}. Weapon {weaponName}, lvl{weaponLevel}");
         }
     }
 

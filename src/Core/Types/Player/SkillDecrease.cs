@@ -41,14 +41,14 @@ public class SkillDecrease : Base
             if (__instance == null || __instance.m_player == null || __instance.m_player != global::Player.m_localPlayer)
                 return;
             
-            string playerHash = __instance.m_player.GetPlayerID().ToString();
+            string playerId = __instance.m_player.GetPlayerID().ToString();
             
             // Ensure a dictionary entry exists for this player
-            if (!LastSkillLevels.ContainsKey(playerHash))
+            if (!LastSkillLevels.ContainsKey(playerId))
             {
                 // This happens on the first lowering for a player, so every skill is merely
                 // initialized and no loss can be reported that time.
-                LastSkillLevels[playerHash] = new Dictionary<Skills.SkillType, int>();
+                LastSkillLevels[playerId] = new Dictionary<Skills.SkillType, int>();
             }
 
             // Track which skills changed
@@ -66,7 +66,7 @@ public class SkillDecrease : Base
                 int currentLevel = Mathf.FloorToInt(currentLevelFloat);
                 
                 // Check if this skill was tracked before
-                if (LastSkillLevels[playerHash].TryGetValue(skill.Key, out _))
+                if (LastSkillLevels[playerId].TryGetValue(skill.Key, out _))
                 {
                     // Calculate what the level will become after decrease
                     float newLevelFloat = currentLevelFloat * factor;
@@ -85,7 +85,7 @@ public class SkillDecrease : Base
                 else
                 {
                     // First time tracking this skill, initialize it
-                    LastSkillLevels[playerHash][skill.Key] = currentLevel;
+                    LastSkillLevels[playerId][skill.Key] = currentLevel;
                 }
             }
             

@@ -51,28 +51,28 @@ public class SkillIncrease : Base
             int newLevelInt = Mathf.FloorToInt(newLevelFloat);
             
             // Ensure a dictionary entry exists for this player
-            string playerHash = __instance.m_player.GetPlayerID().ToString();
-            if (!LastSkillLevels.ContainsKey(playerHash))
+            string playerId = __instance.m_player.GetPlayerID().ToString();
+            if (!LastSkillLevels.ContainsKey(playerId))
             {
-                LastSkillLevels[playerHash] = new Dictionary<Skills.SkillType, int>();
+                LastSkillLevels[playerId] = new Dictionary<Skills.SkillType, int>();
             }
 
             // The first call for a skill this session only records its baseline and logs nothing.
-            if (!LastSkillLevels[playerHash].ContainsKey(skillType))
+            if (!LastSkillLevels[playerId].ContainsKey(skillType))
             {
                 // First time seeing this skill type, just record the level
-                LastSkillLevels[playerHash][skillType] = newLevelInt;
+                LastSkillLevels[playerId][skillType] = newLevelInt;
             }
             else
             {
-                int previousLevelInt = LastSkillLevels[playerHash][skillType];
+                int previousLevelInt = LastSkillLevels[playerId][skillType];
                 
                 // Log and raise the baseline if the new displayed level is higher; a lower level, as
                 // after a death, lowers it, so the levels regained are logged again.
                 if (newLevelInt > previousLevelInt)
                 {
                     // The baseline is raised before logging, so a level is reported once.
-                    LastSkillLevels[playerHash][skillType] = newLevelInt;
+                    LastSkillLevels[playerId][skillType] = newLevelInt;
                     
                     SafeLogWithAction(
                         Logger.LogType.SkillIncrease, 
@@ -82,7 +82,7 @@ public class SkillIncrease : Base
                 }
                 else if (newLevelInt < previousLevelInt)
                 {
-                    LastSkillLevels[playerHash][skillType] = newLevelInt;
+                    LastSkillLevels[playerId][skillType] = newLevelInt;
                 }
             }
         }
