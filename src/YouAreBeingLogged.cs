@@ -28,10 +28,10 @@ public class YouAreBeingLoggedPlugin : BaseUnityPlugin
     internal const string Author = "WelriDor";
     private const string ModGUID = Author + "." + ModName;
     /// <summary>
-    /// A tick is 100 ns, so 10,000,000 ticks = 1 s. File events within this window of the last
-    /// reload are ignored, so a burst of watcher events from one save causes at most one reload.
+    /// File events within this second of the last reload are ignored, so a burst of watcher
+    /// events from one save causes at most one reload.
     /// </summary>
-    private const long RELOAD_DELAY = 10000000; // One second in ticks
+    private const long RELOAD_DELAY = TimeSpan.TicksPerSecond;
     private static readonly string ConfigFileName = ModGUID + ".cfg";
     private static readonly string ConfigFileFullPath = Paths.ConfigPath + Path.DirectorySeparatorChar + ConfigFileName;
     internal static string ConnectionError = "";

@@ -216,15 +216,14 @@ public class Logger
         try
         {
             if (!IsServer) return;
-            string id = steamID;
-            if (string.IsNullOrWhiteSpace(id) || id == "0") return;
+            if (string.IsNullOrWhiteSpace(steamID) || steamID == "0") return;
             string localized = data;
             if (Localization.instance != null)
             {
                 try { localized = Localization.instance.Localize(data); } catch { }
             }
             string formatted = GetFormattedTimestamp() + " " + localized + "\n";
-            WriteToFile(id, formatted, type, playerName);
+            WriteToFile(steamID, formatted, type, playerName);
         }
         catch { }
     }

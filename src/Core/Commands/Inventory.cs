@@ -42,7 +42,7 @@ public class Inventory : Base
         // A missing inventory stops the log entirely, even if equipment slots are filled.
         if (targetPlayer.m_inventory == null)
         {
-            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, $"Player has no inventory");
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Player has no inventory");
             return;
         }
 

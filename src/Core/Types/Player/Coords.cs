@@ -32,8 +32,7 @@ public class Coords : Base
             }
             
             // Use the coords template from config
-            string action = "";
-            string formattedMessage = FormatTemplate(CoordsInfoTemplate, __instance, action);
+            string formattedMessage = FormatTemplate(CoordsInfoTemplate, __instance);
             
             SafeLog(Logger.LogType.Coords, formattedMessage);
         }

@@ -62,7 +62,7 @@ public class Plugins : Base
 
             if (global::Player.m_localPlayer != null)
             {
-                SafeLogWithAction(Logger.LogType.Plugins, global::Player.m_localPlayer, $"{pluginNames}");
+                SafeLogWithAction(Logger.LogType.Plugins, global::Player.m_localPlayer, pluginNames);
             }
         }
     }
