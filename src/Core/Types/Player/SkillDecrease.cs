@@ -18,10 +18,10 @@ public class SkillDecrease : Base
     }
 
     /// <summary>
-    /// Maps a player ID string to the skill types seen at a lowering, with the integer level each had
-    /// then; a loss is logged from the current level. It is separate from SkillIncrease's map.
+    /// Maps a player ID string to the skill types seen at a lowering; a loss is logged from the
+    /// current level. It is separate from SkillIncrease's map.
     /// </summary>
-    private static readonly Dictionary<string, Dictionary<Skills.SkillType, int>> LastSkillLevels = new();
+    private static readonly Dictionary<string, HashSet<Skills.SkillType>> TrackedSkills = new();
 
     /*
      * Prefix patch for Skills.LowerAllSkills.
@@ -44,11 +44,11 @@ public class SkillDecrease : Base
             string playerId = __instance.m_player.GetPlayerID().ToString();
             
             // Ensure a dictionary entry exists for this player
-            if (!LastSkillLevels.ContainsKey(playerId))
+            if (!TrackedSkills.ContainsKey(playerId))
             {
                 // This happens on the first lowering for a player, so every skill is merely
                 // initialized and no loss can be reported that time.
-                LastSkillLevels[playerId] = new Dictionary<Skills.SkillType, int>();
+                TrackedSkills[playerId] = new HashSet<Skills.SkillType>();
             }
 
             // Track which skills changed
@@ -66,7 +66,7 @@ public class SkillDecrease : Base
                 int currentLevel = Mathf.FloorToInt(currentLevelFloat);
                 
                 // Check if this skill was tracked before
-                if (LastSkillLevels[playerId].TryGetValue(skill.Key, out _))
+                if (TrackedSkills[playerId].Contains(skill.Key))
                 {
                     // Calculate what the level will become after decrease
                     float newLevelFloat = currentLevelFloat * factor;
@@ -85,7 +85,7 @@ public class SkillDecrease : Base
                 else
                 {
                     // First time tracking this skill, initialize it
-                    LastSkillLevels[playerId][skill.Key] = currentLevel;
+                    TrackedSkills[playerId].Add(skill.Key);
                 }
             }
             
