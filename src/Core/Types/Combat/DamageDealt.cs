@@ -1,7 +1,6 @@
 using HarmonyLib;
 
 namespace YouAreBeingLogged.Core.Types.Combat;
-using Player = global::Player;
 
 /// <summary>
 /// Logs damage hits attributed to the local player.
